@@ -545,10 +545,7 @@ namespace Rendario.Applications.Common.Pyramid
             // copy keeps the world transform from changing the caller's array.
             PointF[] destPointsCopy = new PointF[] { destPoints[0], destPoints[1], destPoints[2] };
             gfx.Transform.TransformPoints(destPointsCopy);
-            // Scale is the transformed length of the top edge over the full image width, not over
-            // srcRect. Painting a small srcRect therefore picks a coarser level than the pixels
-            // alone would need.
-            double scale = Length(destPointsCopy[0], destPointsCopy[1]) / ImageSize.Width;
+            double scale = Length(destPointsCopy[0], destPointsCopy[1]) / srcRect.Width;
             int level = GetLevelForPixelScale(scale);
             topLevelTile.Paint(level, srcRect, destPoints, gfx, imageAttributes, new List<Rectangle>(), enableLoResFallback);
         }

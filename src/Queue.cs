@@ -48,6 +48,18 @@ namespace Rendario.Applications.Common.Pyramid
             return default(TItem);
         }
 
+        public TItem Get(TKey key)
+        {
+            foreach (TItem item in queue)
+            {
+                if (EqualityComparer<TKey>.Default.Equals(item.Key, key))
+                {
+                    return item;
+                }
+            }
+            return default(TItem);
+        }
+
         public TItem GetLast()
         {
             if (queue.Count > 0)

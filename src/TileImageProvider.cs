@@ -11,6 +11,7 @@ using Rendario.Common;
 using Rendario.Common.Cache;
 using Rendario.Logging;
 using Rendario.Types;
+using BitmapCache = Rendario.Common.Cache.BitmapCache;
 using PixelFormat = System.Drawing.Imaging.PixelFormat;
 using SystemThreading = System.Threading;
 
@@ -207,10 +208,10 @@ namespace Rendario.Applications.Common.Pyramid
                                     }
                                     catch (Exception ex)
                                     {
-                                        // Post-decrement: retryCount gets the value before this
+                                        // Pre-decrement: retryCount gets the tries left after this
                                         // failure, so a new request (3) is re-queued after its
                                         // first and second failures and dropped after the third.
-                                        retryCount = request.RetryCount--;
+                                        retryCount = --request.RetryCount;
                                         if (retryCount > 0)
                                         {
                                             lockTaken = false;
@@ -376,8 +377,7 @@ namespace Rendario.Applications.Common.Pyramid
                     // Only a free cache entry of exactly this size and the in-memory Format can be
                     // reused; anything else would corrupt the copy.
                     BitmapValidator validator = new BitmapValidator(new Size(bitmapSource.PixelWidth, bitmapSource.PixelHeight), this.Format);
-                    // A recycled bitmap keeps its old cache key, and is not re-added under
-                    // fullPath here.
+                    // A recycled bitmap has left the cache; its caller adds it under fullPath.
                     Bitmap img = imageCache.GetFreeItem(new MemoryLimitedCache<Bitmap>.IsItemSuitableDelegate(validator.IsBitmapSuitable));
 
                     if (img == null)

@@ -1,0 +1,10 @@
+namespace Rendario.Applications.Common.Pyramid
+{
+    public enum ImageCacheState
+    {
+        Cached,
+        NotCached,
+        DoesNotExist,
+        Undefined
+    }
+}

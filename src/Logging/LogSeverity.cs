@@ -1,0 +1,8 @@
+namespace Rendario.Logging
+{
+    public enum LogSeverity
+    {
+        Normal,
+        Notification
+    }
+}

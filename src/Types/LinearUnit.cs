@@ -1,0 +1,8 @@
+namespace Rendario.Types
+{
+    public enum LinearUnit
+    {
+        Meters,
+        Micrometers
+    }
+}
