@@ -544,7 +544,10 @@ namespace Rendario.Applications.Common.Pyramid
             // Only the first three points are copied, so destPoints must hold at least three. The
             // copy keeps the world transform from changing the caller's array.
             PointF[] destPointsCopy = new PointF[] { destPoints[0], destPoints[1], destPoints[2] };
-            gfx.Transform.TransformPoints(destPointsCopy);
+            using (System.Drawing.Drawing2D.Matrix transform = gfx.Transform)
+            {
+                transform.TransformPoints(destPointsCopy);
+            }
             double scale = Length(destPointsCopy[0], destPointsCopy[1]) / srcRect.Width;
             int level = GetLevelForPixelScale(scale);
             topLevelTile.Paint(level, srcRect, destPoints, gfx, imageAttributes, new List<Rectangle>(), enableLoResFallback);

@@ -288,6 +288,12 @@ namespace Rendario.Applications.Common.Pyramid
 				// The source offset is relative to the destination rectangle's origin, because the
 				// source bitmap covers exactly destRect.
 				intersectSrcRect.Offset(-transformedDestRect.X, -transformedDestRect.Y);
+				// Below full resolution the source is first scaled to this tile's level, so its
+				// pixels line up with transformedDestRect.
+				if (this.level < this.maxLevel)
+				{
+					bitmapSource = PyramidTile.GetScaledSource(transformedDestRect, bitmapSource);
+				}
 				using(Reference<Drawing.Bitmap> nativeImageRef = this.imageProvider.GetImage(this.level, this.column, this.row))
 				{
 					Drawing.Bitmap nativeImage = nativeImageRef.Resource;
@@ -639,6 +645,7 @@ namespace Rendario.Applications.Common.Pyramid
 					new Drawing.PointF(intersection.X, intersection.Bottom)
 				};
 				visibleImageMatrix.TransformPoints(relativeDestPoints);
+				visibleImageMatrix.Dispose();
 				Drawing.PointF[] polygon2 = new Drawing.PointF[]
 				{
 					new Drawing.PointF(gfx.VisibleClipBounds.X, gfx.VisibleClipBounds.Y),
@@ -692,6 +699,7 @@ namespace Rendario.Applications.Common.Pyramid
 									else
 									{
 										this.PaintRegion(srcRect, intersection, destPoints, gfx, imageAttributes, nativeImage.Resource);
+										optimalLevelReached = true;
 									}
 								}
 							}
@@ -770,6 +778,7 @@ namespace Rendario.Applications.Common.Pyramid
 				new Drawing.PointF(intersection.X, intersection.Bottom)
 			};
 			visibleImageToClientToVisibleImageMatrix.TransformPoints(relativeDestPoints);
+			visibleImageToClientToVisibleImageMatrix.Dispose();
 
 			if (imageAttributes != null)
 			{
@@ -777,7 +786,7 @@ namespace Rendario.Applications.Common.Pyramid
 			}
 			else
 			{
-				gfx.DrawImage(image, relativeDestPoints, srcRectAtLevel, GraphicsUnit.Pixel);
+				gfx.DrawImage(image, relativeDestPoints, srcRectAtLevel, GraphicsUnit.Pixel, PyramidTile.DrawAttributes);
 			}
 		}
 

@@ -1143,16 +1143,17 @@ namespace Rendario.Applications.Common.Pyramid
         /// </summary>
         public void Dispose()
         {
-            if (privateCache)
-            {
-                imageCache.Dispose();
-            }
-
             if (quitWorkerThreads != null)
             {
                 quitWorkerThreads.Set();
-                // Waits for the worker to finish its current request.
+                // Waits for the worker to finish its current request, so it no longer adds to the
+                // cache disposed below.
                 imageLoadThread.Join();
+            }
+
+            if (privateCache)
+            {
+                imageCache.Dispose();
             }
         }
 
