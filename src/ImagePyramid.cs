@@ -223,8 +223,8 @@ namespace Rendario.Applications.Common.Pyramid
         /// </summary>
         public void PrepareToInflate(int left, int top, int right, int bottom)
         {
-            Point newImagePos = new Point(ImagePos.X, ImagePos.Y) { X = ImagePos.X - left, Y = ImagePos.Y - top };
-            Size newImageSize = new Size(ImageSize.Width, ImageSize.Height) { Width = ImageSize.Width + left + right, Height = ImageSize.Height + top + bottom };
+            Point newImagePos = new Point(ImagePos.X - left, ImagePos.Y - top);
+            Size newImageSize = new Size(ImageSize.Width + left + right, ImageSize.Height + top + bottom);
             ImagePos = newImagePos;
             ImageSize = newImageSize;
         }
@@ -236,8 +236,8 @@ namespace Rendario.Applications.Common.Pyramid
         
         public bool Inflate(int left, int top, int right, int bottom)
         {
-            Point newImagePos = new Point(ImagePos.X, ImagePos.Y) { X = ImagePos.X - left, Y = ImagePos.Y - top };
-            Size newImageSize = new Size(ImageSize.Width, ImageSize.Height) { Width = ImageSize.Width + left + right, Height = ImageSize.Height + top + bottom };
+            Point newImagePos = new Point(ImagePos.X - left, ImagePos.Y - top);
+            Size newImageSize = new Size(ImageSize.Width + left + right, ImageSize.Height + top + bottom);
             return InflateInternal(newImagePos, newImageSize);
         }
 
@@ -316,14 +316,14 @@ namespace Rendario.Applications.Common.Pyramid
                 {
                     int horizontalBlocksSuggestion = suggestedHorizontalSquareSize - horizontalBlocks;
                     // With an odd spare count, the extra block goes to the left only when the left
-                    // already has less spare room (oldDistance < newDistance). Example: 4 cells, 3
+                    // already has less spare room (leftDistance < rightDistance). Example: 4 cells, 3
                     // blocks gives 1 spare; it goes left only if the left has less slack.
                     if ((horizontalBlocksSuggestion & 1) != 0)
                     {
                         // нечетное число.
-                        int oldDistance = leftExtend * sizeInImageCoordinates.Width - left;
-                        int newDistance = rightExtend * sizeInImageCoordinates.Width - right;
-                        if (oldDistance < newDistance)
+                        int leftDistance = leftExtend * sizeInImageCoordinates.Width - left;
+                        int rightDistance = rightExtend * sizeInImageCoordinates.Width - right;
+                        if (leftDistance < rightDistance)
                         {
                             leftExtend += (horizontalBlocksSuggestion + 1) / 2;
                         }
@@ -345,9 +345,9 @@ namespace Rendario.Applications.Common.Pyramid
                     if ((verticalBlocksSuggestion & 1) != 0)
                     {
                         // нечетное число.
-                        int oldDistance = topExtend * sizeInImageCoordinates.Height - top;
-                        int newDistance = bottomExtend * sizeInImageCoordinates.Height - bottom;
-                        if (oldDistance < newDistance)
+                        int topDistance = topExtend * sizeInImageCoordinates.Height - top;
+                        int bottomDistance = bottomExtend * sizeInImageCoordinates.Height - bottom;
+                        if (topDistance < bottomDistance)
                         {
                             topExtend += (verticalBlocksSuggestion + 1) / 2;
                         }
@@ -714,14 +714,14 @@ namespace Rendario.Applications.Common.Pyramid
                 result.ImagePos = new Point(0, 0);
                 result.ImageSize = new Size(int.Parse(xImageSet.GetAttribute("width")), int.Parse(xImageSet.GetAttribute("height")));
                 result.TileSize = new Size(int.Parse(xImageSet.GetAttribute("tileWidth")), int.Parse(xImageSet.GetAttribute("tileHeight")));
-                // A missing step attribute falls back to 2, the same value as DefaultStep.
+                // A missing step attribute falls back to DefaultStep.
                 if (!string.IsNullOrEmpty(xImageSet.GetAttribute("step")))
                 {
                     result.Step = int.Parse(xImageSet.GetAttribute("step"));
                 }
                 else
                 {
-                    result.Step = 2;
+                    result.Step = DefaultStep;
                 }
                 result.FilePathTemplate = xImageSet.GetAttribute("url").Replace('/', '\\');
                 string subrect = xImageSet.GetAttribute("subRect");
