@@ -309,8 +309,7 @@ namespace Rendario.Applications.Common.Pyramid
 						}
 						else
 						{
-							FormatConvertedBitmap converted = new FormatConvertedBitmap(bitmapSource, pf, null, 0.0);
-							bitmapSourceToUse = converted;
+							bitmapSourceToUse = new FormatConvertedBitmap(bitmapSource, pf, null, 0.0);
 						}
 
 						Drawing.Imaging.BitmapData data = nativeImage.LockBits(intersectRect, Drawing.Imaging.ImageLockMode.WriteOnly, nativeImage.PixelFormat);
@@ -466,8 +465,7 @@ namespace Rendario.Applications.Common.Pyramid
 							}
 							else
 							{
-								FormatConvertedBitmap converted = new FormatConvertedBitmap(transformedSource, pf, null, 0.0);
-								bitmapSourceToUse = converted;
+								bitmapSourceToUse = new FormatConvertedBitmap(transformedSource, pf, null, 0.0);
 							}
 
 							// Stride assumes whole bytes per pixel. For example, a 32 bpp width of
@@ -538,8 +536,7 @@ namespace Rendario.Applications.Common.Pyramid
 							}
 							else
 							{
-								FormatConvertedBitmap converted = new FormatConvertedBitmap(bitmapSource, pf, null, 0.0);
-								bitmapSourceToUse = converted;
+								bitmapSourceToUse = new FormatConvertedBitmap(bitmapSource, pf, null, 0.0);
 							}
 
 							CroppedBitmap cropped = new CroppedBitmap(bitmapSourceToUse, new Int32Rect(intersectionRect.X, intersectionRect.Y, intersectionRect.Width, intersectionRect.Height));
@@ -557,7 +554,7 @@ namespace Rendario.Applications.Common.Pyramid
 		}
 
 		/// <summary>
-		/// Events the concerning the image on the level defined by the specified rectangle.
+		/// Notifies the image provider that the image changed inside the specified rectangle.
 		/// </summary>
 		/// <param name="rect">The rect.</param>
 		public void ImageChanged(Drawing.Rectangle rect)
@@ -603,7 +600,7 @@ namespace Rendario.Applications.Common.Pyramid
 		/// <param name="gfx">The graphics context.</param>
 		/// <param name="imageAttributes">The image attributes.</param>
 		/// <param name="regionsNotPainted">The regions not painted.</param>
-		/// <param name="enableLoResFallback">if set to <c>true</c> [enable lo resource fallback].</param>
+		/// <param name="enableLoResFallback">if set to <c>true</c>, areas whose tiles are not cached are painted from coarser cached tiles.</param>
 		/// <returns>
 		///       <c>true</c> if the target optimal level has been reached, otherwise, <c>false</c>.
 		/// </returns>
@@ -622,7 +619,6 @@ namespace Rendario.Applications.Common.Pyramid
 		/// </returns>
 		public bool Paint(int optimalLevel, Drawing.Rectangle srcRect, Drawing.PointF[] destPoints, Drawing.Graphics gfx, ImageAttributes imageAttributes, List<Drawing.Rectangle> regionsNotPainted, bool enableLoResFallback)
 		{
-			bool retVal = false;
 			bool optimalLevelReached = false;
 
 			ImageCacheState cacheState = this.imageProvider.CheckImage(this.level, this.column, this.row);
@@ -646,7 +642,7 @@ namespace Rendario.Applications.Common.Pyramid
 				};
 				visibleImageMatrix.TransformPoints(relativeDestPoints);
 				visibleImageMatrix.Dispose();
-				Drawing.PointF[] polygon2 = new Drawing.PointF[]
+				Drawing.PointF[] clipPolygon = new Drawing.PointF[]
 				{
 					new Drawing.PointF(gfx.VisibleClipBounds.X, gfx.VisibleClipBounds.Y),
 					new Drawing.PointF(gfx.VisibleClipBounds.Right, gfx.VisibleClipBounds.Y),
@@ -655,7 +651,7 @@ namespace Rendario.Applications.Common.Pyramid
 				};
 
 				// Polygon intersection operations are expensive - don't do them unless really needed.
-				if (!Utilities.ArePolygonsIntersecting(relativeDestPoints, polygon2))
+				if (!Utilities.ArePolygonsIntersecting(relativeDestPoints, clipPolygon))
 				{
 					// Returning true here means nothing is left to do for this tile, because it
 					// lies outside the clip.
@@ -739,12 +735,7 @@ namespace Rendario.Applications.Common.Pyramid
 
 			// Returns true when this tile painted at the target level or was out of view, and
 			// false otherwise.
-			if (!optimalLevelReached)
-			{
-				return retVal;
-			}
-
-			return true;
+			return optimalLevelReached;
 		}
 
 		/// <summary>
@@ -770,15 +761,15 @@ namespace Rendario.Applications.Common.Pyramid
 			Drawing.PointF[] destSubPoints = new Drawing.PointF[] { destPoints[0], destPoints[1], destPoints[2] };
 			// The same three-point mapping as Paint places the piece in client space. The fourth
 			// corner is implied by GDI+.
-			Drawing.Drawing2D.Matrix visibleImageToClientToVisibleImageMatrix = new Drawing.Drawing2D.Matrix(srcRect, destSubPoints);
+			Drawing.Drawing2D.Matrix visibleImageToClientMatrix = new Drawing.Drawing2D.Matrix(srcRect, destSubPoints);
 			Drawing.PointF[] relativeDestPoints = new Drawing.PointF[]
 			{
 				new Drawing.PointF(intersection.X, intersection.Y),
 				new Drawing.PointF(intersection.Right, intersection.Y),
 				new Drawing.PointF(intersection.X, intersection.Bottom)
 			};
-			visibleImageToClientToVisibleImageMatrix.TransformPoints(relativeDestPoints);
-			visibleImageToClientToVisibleImageMatrix.Dispose();
+			visibleImageToClientMatrix.TransformPoints(relativeDestPoints);
+			visibleImageToClientMatrix.Dispose();
 
 			if (imageAttributes != null)
 			{
