@@ -41,8 +41,7 @@ namespace Rendario.Applications.Common.Pyramid
         {
             if (queue.Count > 0)
             {
-                TItem item = queue[0];
-                return item;
+                return queue[0];
             }
             // An empty queue yields the default value, which is null for reference items.
             return default(TItem);
@@ -64,8 +63,7 @@ namespace Rendario.Applications.Common.Pyramid
         {
             if (queue.Count > 0)
             {
-                TItem item = queue[queue.Count - 1];
-                return item;
+                return queue[queue.Count - 1];
             }
             return default(TItem);
         }

@@ -13,7 +13,6 @@ using Rendario.Logging;
 using Rendario.Types;
 using BitmapCache = Rendario.Common.Cache.BitmapCache;
 using PixelFormat = System.Drawing.Imaging.PixelFormat;
-using SystemThreading = System.Threading;
 
 namespace Rendario.Applications.Common.Pyramid
 {
@@ -94,7 +93,6 @@ namespace Rendario.Applications.Common.Pyramid
         private class ImageLoadRequest : Queue<string, ImageLoadRequest>.IQueueItem 
         {
             public ImageLoadRequest()
-                : base()
             {
                 RetryCount = 3;
             }
@@ -133,7 +131,7 @@ namespace Rendario.Applications.Common.Pyramid
                 handles[0] = quitWorkerThreads;
                 handles[1] = imageLoadRequestQueue.QueueNotEmpty;
 
-                switch (SystemThreading.WaitHandle.WaitAny(handles))
+                switch (WaitHandle.WaitAny(handles))
                 {
                     case 0: // Quit signal
                         quit = true;
@@ -153,7 +151,7 @@ namespace Rendario.Applications.Common.Pyramid
                                 {
                                     // The lock is taken only around dequeuing, so QueueLoad can
                                     // add requests while a file is being decoded.
-                                    SystemThreading.Monitor.Enter(imageLoadRequestQueue, ref lockTaken);
+                                    Monitor.Enter(imageLoadRequestQueue, ref lockTaken);
 
                                     // GetLast takes the most recently pushed request, so the
                                     // newest tile asked for is loaded first.
@@ -169,7 +167,7 @@ namespace Rendario.Applications.Common.Pyramid
                                 {
                                     if (lockTaken)
                                     {
-                                        SystemThreading.Monitor.Exit(imageLoadRequestQueue);
+                                        Monitor.Exit(imageLoadRequestQueue);
                                         lockTaken = false;
                                     }
                                 }
@@ -188,14 +186,14 @@ namespace Rendario.Applications.Common.Pyramid
                                             lockTaken = false;
                                             try
                                             {
-                                                SystemThreading.Monitor.Enter(imageCache, ref lockTaken);
+                                                Monitor.Enter(imageCache, ref lockTaken);
                                                 imageCache.Add(request.Key, img);
                                             }
                                             finally
                                             {
                                                 if (lockTaken)
                                                 {
-                                                    SystemThreading.Monitor.Exit(imageCache);
+                                                    Monitor.Exit(imageCache);
                                                     lockTaken = false;
                                                 }
                                             }
@@ -217,7 +215,7 @@ namespace Rendario.Applications.Common.Pyramid
                                             lockTaken = false;
                                             try
                                             {
-                                                SystemThreading.Monitor.Enter(imageLoadRequestQueue, ref lockTaken);
+                                                Monitor.Enter(imageLoadRequestQueue, ref lockTaken);
                                                 // A newer request for the same path may have been
                                                 // queued meanwhile; pushing this one too would
                                                 // duplicate the key.
@@ -230,7 +228,7 @@ namespace Rendario.Applications.Common.Pyramid
                                             {
                                                 if (lockTaken)
                                                 {
-                                                    SystemThreading.Monitor.Exit(imageLoadRequestQueue);
+                                                    Monitor.Exit(imageLoadRequestQueue);
                                                     lockTaken = false;
                                                 }
                                             }
@@ -361,7 +359,7 @@ namespace Rendario.Applications.Common.Pyramid
             bool lockTaken = false;
             try
             {
-                SystemThreading.Monitor.Enter(imageCache, ref lockTaken);
+                Monitor.Enter(imageCache, ref lockTaken);
 
                 // A cached tile is being reloaded: its old entry is removed and a fresh bitmap
                 // returned, so callers still holding the old bitmap are not overwritten mid-use.
@@ -396,7 +394,7 @@ namespace Rendario.Applications.Common.Pyramid
             {
                 if (lockTaken)
                 {
-                    SystemThreading.Monitor.Exit(imageCache);
+                    Monitor.Exit(imageCache);
                     lockTaken = false;
                 }
             }
@@ -410,7 +408,7 @@ namespace Rendario.Applications.Common.Pyramid
             bool lockTaken = false;
             try
             {
-                SystemThreading.Monitor.Enter(imageCache, ref lockTaken);
+                Monitor.Enter(imageCache, ref lockTaken);
                 
                 // A reused bitmap holds an earlier tile's pixels, so it is cleared before it
                 // stands in for a missing tile.
@@ -431,7 +429,7 @@ namespace Rendario.Applications.Common.Pyramid
             {
                 if (lockTaken)
                 {
-                    SystemThreading.Monitor.Exit(imageCache);
+                    Monitor.Exit(imageCache);
                     lockTaken = false;
                 }
             }
@@ -472,7 +470,7 @@ namespace Rendario.Applications.Common.Pyramid
             bool lockTaken = false;
             try
             {
-                SystemThreading.Monitor.Enter(imageLoadRequestQueue, ref lockTaken);
+                Monitor.Enter(imageLoadRequestQueue, ref lockTaken);
 
                 // Only one pending request per path is kept; a second QueueLoad for the same tile
                 // is dropped until the first is dequeued.
@@ -487,7 +485,7 @@ namespace Rendario.Applications.Common.Pyramid
             {
                 if (lockTaken)
                 {
-                    SystemThreading.Monitor.Exit(imageLoadRequestQueue);
+                    Monitor.Exit(imageLoadRequestQueue);
                     lockTaken = false;
                 }
             }
@@ -510,7 +508,7 @@ namespace Rendario.Applications.Common.Pyramid
                 {
                     assumedValue = originalValue;
                     EventHandler<ImageLoadedEventArgs> newValue = (EventHandler<ImageLoadedEventArgs>)Delegate.Combine(assumedValue, value);
-                    originalValue = SystemThreading.Interlocked.CompareExchange(ref queuedImageLoaded,
+                    originalValue = Interlocked.CompareExchange(ref queuedImageLoaded,
                         newValue, assumedValue);
 
                 } while (originalValue != assumedValue);
@@ -525,7 +523,7 @@ namespace Rendario.Applications.Common.Pyramid
                 {
                     assumedValue = originalValue;
                     EventHandler<ImageLoadedEventArgs> newValue = (EventHandler<ImageLoadedEventArgs>)Delegate.Remove(assumedValue, value);
-                    originalValue = SystemThreading.Interlocked.CompareExchange(ref queuedImageLoaded,
+                    originalValue = Interlocked.CompareExchange(ref queuedImageLoaded,
                        newValue, assumedValue);
 
                 } while (originalValue != assumedValue);
@@ -559,7 +557,7 @@ namespace Rendario.Applications.Common.Pyramid
                 {
                     assumedValue = originalValue;
                     EventHandler<ImageLoadErrorArgs> newValue = (EventHandler<ImageLoadErrorArgs>)Delegate.Combine(assumedValue, value);
-                    originalValue = SystemThreading.Interlocked.CompareExchange(ref queuedImageError,
+                    originalValue = Interlocked.CompareExchange(ref queuedImageError,
                         newValue, assumedValue);
 
                 } while (originalValue != assumedValue);
@@ -573,7 +571,7 @@ namespace Rendario.Applications.Common.Pyramid
                 {
                     assumedValue = originalValue;
                     EventHandler<ImageLoadErrorArgs> newValue = (EventHandler<ImageLoadErrorArgs>)Delegate.Remove(assumedValue, value);
-                    originalValue = SystemThreading.Interlocked.CompareExchange(ref queuedImageError,
+                    originalValue = Interlocked.CompareExchange(ref queuedImageError,
                        newValue, assumedValue);
 
                 } while (originalValue != assumedValue);
@@ -600,7 +598,7 @@ namespace Rendario.Applications.Common.Pyramid
             {
                 return ImageCacheState.Cached;
             }
-            else if (File.Exists(fullPath) == true)
+            else if (File.Exists(fullPath))
             {
                 return ImageCacheState.NotCached;
             }
@@ -701,8 +699,7 @@ namespace Rendario.Applications.Common.Pyramid
 
         public virtual Bitmap CreateImage(Size size)
         {
-            Bitmap img = new Bitmap(size.Width, size.Height, this.Format);
-            return img;
+            return new Bitmap(size.Width, size.Height, this.Format);
         }
 
         /// <summary>
